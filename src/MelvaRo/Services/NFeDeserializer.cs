@@ -1,0 +1,26 @@
+using MelvaRo.Types.NFe;
+using System.IO;
+using System.Xml;
+using System.Xml.Serialization;
+
+namespace MelvaRo.Services
+{
+    /// <summary>
+    /// Loads the XML into an XmlDocument first, so malformed input throws XmlException before
+    /// deserialization; the stream is rewound for the reader.
+    /// </summary>
+    public static class NFeDeserializer
+    {
+        public static TNFe Deserialize(string xmlString)
+        {
+            var xmlDocument = new XmlDocument();
+            xmlDocument.LoadXml(xmlString);
+            var stream = new MemoryStream();
+            xmlDocument.Save(stream);
+            stream.Position = 0;
+            var xmlTextReader = new XmlTextReader(stream);
+            var serializer = new XmlSerializer(typeof(TNFe));
+            return (TNFe)serializer.Deserialize(xmlTextReader);
+        }
+    }
+}
