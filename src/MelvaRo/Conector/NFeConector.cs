@@ -31,19 +31,19 @@ namespace MelvaRo.Conector
         /// Contém interface para a comunicação com as APIs da Sefaz de cada estado
         /// Transmissão, cancelamento, geração de DANFE
         /// </summary>
-        public NFeX.spdNFeX NFe { get; } = (NFeX.spdNFeX)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("443DDDD3-7E78-44C6-865C-7984C9D2B08A")));
+        public NFeX.spdNFeX NFe { get; } = new NFeX.spdNFeX();
 
         /// <summary>
         /// NFe DataSet 
         /// Contém interface para geração da entidade do xml NFe
         /// </summary>
-        public NFeDataSetX.spdNFeDataSetX NFeDataSet { get; } = (NFeDataSetX.spdNFeDataSetX)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("CFDDD15C-C6AD-4396-9ED9-1245D1A0F52A")));
+        public NFeDataSetX.spdNFeDataSetX NFeDataSet { get; } = new NFeDataSetX.spdNFeDataSetX();
 
         /// <summary>
         /// Only the whole hours of the local base offset are used, and daylight saving is ignored.
-        /// UTC-3 gives "-03:00", and UTC+0 gives "00:00" with no sign.
+        /// UTC-3 gives "-03:00", and UTC+0 gives "+00:00".
         /// </summary>
-        public string UtcOffset => $"{TimeZoneInfo.Local.BaseUtcOffset.Hours:00}:00";
+        public string UtcOffset => $"{TimeZoneInfo.Local.BaseUtcOffset.Hours:+00;-00}:00";
 
         private void verificaArquivos()
         {
@@ -108,14 +108,14 @@ namespace MelvaRo.Conector
                 Directory.SetLastWriteTime(diretorioEsquemas, DateTime.Now);
             }
 
-            var diretorioTemplates = Context.CaminhoArquivosNFe + "\\templates";
+            var diretorioTemplates = Context.CaminhoArquivosNFe + "\\Templates";
             if (!Directory.Exists(diretorioTemplates) || Directory.GetLastWriteTime(diretorioTemplates) < Directory.GetLastWriteTime(caminhoZip))
             {
                 var zip = ZipFile.OpenRead(caminhoZip);
 
                 foreach (var entry in zip.Entries)
                 {
-                    if (!string.IsNullOrEmpty(entry.Name) && entry.FullName.Contains("/templates"))
+                    if (!string.IsNullOrEmpty(entry.Name) && entry.FullName.Contains("/Templates"))
                     {
                         var path = Context.AppDataFolder + Path.GetDirectoryName(entry.FullName);
 

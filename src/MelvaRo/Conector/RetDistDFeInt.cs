@@ -1,5 +1,3 @@
-using MelvaRo.Types.RetDistDFeInt;
-using MelvaRo.Types.resNFe;
 using Infra.Service;
 using Infra.TypeExtension;
 using System;
