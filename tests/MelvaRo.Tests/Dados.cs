@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Xml.Linq;
+using System.Xml.Serialization;
+using DalroRa.Types.NFe.RetconsReciNFe;
 using DataTransfer.DTO;
 using MelvaRo.Conector;
 using Presentation.Infra.Context;
@@ -126,6 +128,21 @@ namespace MelvaRo.Tests
             conector.InicializaComponente(empresa, inscricao);
             conector.CarregaNota(nota ?? Nota(), empresa, inscricao, cliente ?? Cliente(), Transportadora(), null);
             return conector;
+        }
+
+        /// <summary>
+        /// Loads the note, transmits it, consults its receipt and builds its nfeProc, as the host
+        /// application does.
+        /// </summary>
+        public static (NFeConector Conector, string Chave, string Protocolo, string NfeProc) Autoriza(NotaFiscalDeSaidaDTO nota = null, ClienteFornecedorDTO cliente = null)
+        {
+            var conector = NotaCarregada(nota: nota, cliente: cliente);
+            var recibo = conector.ConsultaRecibo(conector.TransmiteNFeModoAssincrono().infRec.nRec);
+            var protocolo = recibo.protNFe[0].infProt;
+            var xmlDoRecibo = new StringWriter();
+            new XmlSerializer(typeof(TRetConsReciNFe)).Serialize(xmlDoRecibo, recibo);
+
+            return (conector, protocolo.chNFe, protocolo.nProt, conector.GeraXmlEnvioDestinatario(protocolo.chNFe, conector.RecuperaXmlEnvio(), xmlDoRecibo.ToString()));
         }
 
         /// <summary>
