@@ -583,7 +583,8 @@ namespace NFeX
         {
             try
             {
-                using (var imagem = System.Drawing.Image.FromFile(LogotipoEmitente))
+                // Bitmap opens the path as GDI+ does, the way System.Drawing wrote the file.
+                using (var imagem = new System.Drawing.Bitmap(LogotipoEmitente))
                 using (var png = new MemoryStream())
                 {
                     imagem.Save(png, System.Drawing.Imaging.ImageFormat.Png);
