@@ -12,7 +12,5 @@ namespace nfe400
     {
         public TNFe NFe { get; set; }
         public TProtNFe protNFe { get; set; }
-        [XmlAttribute]
-        public string versao { get; set; }
     }
 }

@@ -26,8 +26,6 @@ namespace nfe400
             public string digVal { get; set; }
             public string cStat { get; set; }
             public string xMotivo { get; set; }
-            [XmlAttribute]
-            public string Id { get; set; }
         }
     }
 }

@@ -9,7 +9,6 @@ namespace DalroRa.Types.EventoGenerico.retEnvEvento
     [XmlRoot("retEnvEvento", Namespace = "http://www.portalfiscal.inf.br/nfe", IsNullable = false)]
     public class TRetEnvEvento
     {
-        public string idLote { get; set; }
         public string cStat { get; set; }
         public string xMotivo { get; set; }
         [XmlElement("retEvento")]

@@ -10,7 +10,6 @@ namespace DalroRa.Types.NFe.EnviNFe
     [XmlRoot("enviNFe", Namespace = "http://www.portalfiscal.inf.br/nfe", IsNullable = false)]
     public class TEnviNFe
     {
-        public string idLote { get; set; }
         [XmlElement("NFe")]
         public TNFe[] NFe { get; set; }
     }

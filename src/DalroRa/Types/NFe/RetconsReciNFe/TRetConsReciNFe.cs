@@ -10,12 +10,9 @@ namespace DalroRa.Types.NFe.RetconsReciNFe
     [XmlRoot("retConsReciNFe", Namespace = "http://www.portalfiscal.inf.br/nfe", IsNullable = false)]
     public class TRetConsReciNFe
     {
-        public string nRec { get; set; }
         public string cStat { get; set; }
         public string xMotivo { get; set; }
         [XmlElement("protNFe")]
         public TProtNFe[] protNFe { get; set; }
-        [XmlAttribute]
-        public string versao { get; set; }
     }
 }
