@@ -213,8 +213,11 @@ namespace NFeX
             var numeroInicial = int.Parse(aNFIni);
             var numeroFinal = int.Parse(aNFFin);
             var numeroUtilizado = Directory.GetFiles(pasta("NFe"), "*.xml").Select(Path.GetFileNameWithoutExtension).Any(chave =>
-                chave.Substring(6, 14) == aCNPJ && chave.Substring(20, 2) == aModelo && int.Parse(chave.Substring(22, 3)) == int.Parse(aSerie)
-                && int.Parse(chave.Substring(25, 9)) >= numeroInicial && int.Parse(chave.Substring(25, 9)) <= numeroFinal);
+            {
+                var numero = int.Parse(chave.Substring(25, 9));
+                return chave.Substring(6, 14) == aCNPJ && chave.Substring(20, 2) == aModelo && int.Parse(chave.Substring(22, 3)) == int.Parse(aSerie)
+                    && numero >= numeroInicial && numero <= numeroFinal;
+            });
             var rejeicao = numeroUtilizado ? (241, "Rejeição: Um número da faixa já foi utilizado") : rejeicaoDoTexto(aJustificativa, "Justificativa");
             var faixa = new object[]
             {
