@@ -43,9 +43,17 @@ namespace MelvaRo.Tests
         [Fact]
         public void CarregaNota_PoeCadaCampoNoSeuLugarDoLeiaute()
         {
-            var infNFe = Dados.NotaDoLote(Dados.NotaCarregada()).Element(Dados.Nfe + "infNFe");
+            var nota = Dados.Nota();
+            nota.DadosAgropecuarios = new NotaFiscalDeSaidaDTO.DadosAgropecuariosDTO
+            {
+                IsGuiaDeTransito = true, GuiaDeTransito = new NotaFiscalDeSaidaDTO.GuiaDeTransitoDTO { Tipo = "PTV", UFDeEmissao = "SP", Numero = "123" }
+            };
+
+            var infNFe = Dados.NotaDoLote(Dados.NotaCarregada(nota: nota, contabilista: "12345678909")).Element(Dados.Nfe + "infNFe");
             var itens = infNFe.Elements(Dados.Nfe + "det").ToList();
 
+            Assert.Equal("12345678909", Valor(infNFe, "autXML/CPF"));
+            Assert.Equal("5", Valor(infNFe, "agropecuario/guiaTransito/tpGuia"));
             Assert.Equal("NF-E EMITIDA EM AMBIENTE DE HOMOLOGACAO - SEM VALOR FISCAL", Valor(infNFe, "dest/xNome"));
             Assert.Equal("2", Valor(infNFe, "ide/idDest"));
             Assert.Equal("9", Valor(infNFe, "dest/indIEDest"));

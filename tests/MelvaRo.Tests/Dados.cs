@@ -120,13 +120,13 @@ namespace MelvaRo.Tests
         /// <summary>
         /// A connector configured for the issuer with the note loaded.
         /// </summary>
-        public static NFeConector NotaCarregada(EmpresaDTO empresa = null, InscricaoEstadualDTO inscricao = null, NotaFiscalDeSaidaDTO nota = null, ClienteFornecedorDTO cliente = null)
+        public static NFeConector NotaCarregada(EmpresaDTO empresa = null, InscricaoEstadualDTO inscricao = null, NotaFiscalDeSaidaDTO nota = null, ClienteFornecedorDTO cliente = null, string contabilista = null)
         {
             empresa = empresa ?? Empresa();
             inscricao = inscricao ?? Inscricao();
             var conector = new NFeConector();
             conector.InicializaComponente(empresa, inscricao);
-            conector.CarregaNota(nota ?? Nota(), empresa, inscricao, cliente ?? Cliente(), Transportadora(), null);
+            conector.CarregaNota(nota ?? Nota(), empresa, inscricao, cliente ?? Cliente(), Transportadora(), contabilista);
             return conector;
         }
 
