@@ -38,7 +38,7 @@ namespace MelvaRo.Tests
         }
 
         [Fact]
-        public void EnviaCartaDeCorrecao_RegistraACorrecaoDeUmaNotaConhecida()
+        public void EnviaCartaDeCorrecao_RegistraACorrecaoEDevolveAsRejeicoes()
         {
             var autorizada = Dados.Autoriza();
 
@@ -46,7 +46,15 @@ namespace MelvaRo.Tests
 
             Assert.Equal("135", carta.CodigoSituacao);
             Assert.Matches("^135[0-9]{12}$", carta.NumeroProtocolo);
-            Assert.Throws<NullReferenceException>(() => autorizada.Conector.EnviaCartaDeCorrecao(ChaveDesconhecida, "Correção do número do endereço do destinatário", "35", 1));
+            var curta = autorizada.Conector.EnviaCartaDeCorrecao(autorizada.Chave, "erro", "35", 2);
+            var desconhecida = autorizada.Conector.EnviaCartaDeCorrecao(ChaveDesconhecida, "Correção do número do endereço do destinatário", "35", 1);
+
+            Assert.Equal("225", curta.CodigoSituacao);
+            Assert.Null(curta.NumeroProtocolo);
+            Assert.StartsWith("Rejeição", curta.Motivo);
+            Assert.Equal("217", desconhecida.CodigoSituacao);
+            Assert.Null(desconhecida.NumeroProtocolo);
+            Assert.StartsWith("Rejeição", desconhecida.Motivo);
         }
 
         [Fact]

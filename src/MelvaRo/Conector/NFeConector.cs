@@ -607,8 +607,8 @@ namespace MelvaRo.Conector
             namespaces.AddNamespace("b", "http://www.portalfiscal.inf.br/nfe");
 
             // The reply can hold an event result or only a batch status. The path is chosen by
-            // whether "infEvento" appears. When nProt is absent, SelectSingleNode returns null and
-            // .InnerText throws.
+            // whether "infEvento" appears. A rejection carries no nProt, so NumeroProtocolo is then
+            // null.
             var caminho = retorno.Contains("infEvento")
                 ? "/a:nfeResultMsg/b:retEnvEvento/b:retEvento/b:infEvento/b:"
                 : "/a:nfeResultMsg/b:retEnvEvento/b:";
@@ -617,7 +617,7 @@ namespace MelvaRo.Conector
             {
                 CodigoSituacao = xml.SelectSingleNode(caminho + "cStat", namespaces).InnerText,
                 Motivo = xml.SelectSingleNode(caminho + "xMotivo", namespaces).InnerText,
-                NumeroProtocolo = xml.SelectSingleNode(caminho + "nProt", namespaces).InnerText
+                NumeroProtocolo = xml.SelectSingleNode(caminho + "nProt", namespaces)?.InnerText
             };
         }
 
