@@ -92,7 +92,8 @@ namespace MelvaRo
                 // because that call would fail on the files already present.
                 if (date < new DateTime(2021, 9, 12))
                 {
-                    foreach (ZipArchiveEntry entry in ZipFile.OpenRead(caminhoExterno + "NFe.zip").Entries)
+                    using var zip = ZipFile.OpenRead(caminhoExterno + "NFe.zip");
+                    foreach (ZipArchiveEntry entry in zip.Entries)
                     {
                         // Entries with an empty Name are directory entries. They are skipped here,
                         // and their folders are created on demand by the step below.
@@ -174,7 +175,8 @@ namespace MelvaRo
             // Image.FromStream decodes any format GDI+ understands and throws ArgumentException on
             // bytes that are not an image. Saving as PNG below normalises the format for the print
             // template.
-            Image imageFile = Image.FromStream(new MemoryStream(logotipo));
+            using var stream = new MemoryStream(logotipo);
+            using Image imageFile = Image.FromStream(stream);
             string caminho = Path.GetTempPath();
             string fileName = Path.GetRandomFileName().RemoveRight(4) + ".png";
 
@@ -367,7 +369,7 @@ namespace MelvaRo
 
             NFeDataSet.SetCampo("Id_A03=");
             NFeDataSet.SetCampo("versao_A02=4.00");
-            NFeDataSet.SetCampo("cUF_B02=" + inscricaoEstadualDoEmitente.Endereco.CodigoIbgeMunicipio);
+            NFeDataSet.SetCampo("cUF_B02=" + inscricaoEstadualDoEmitente.Endereco.CodigoIbgeMunicipio.Left(2));
             // Random.Next excludes its upper bound, so the numeric code falls between 1 and
             // 99999998. A new Random per call gives a value that depends on the clock.
             NFeDataSet.SetCampo($"cNF_B03={new Random().Next(1, 99999999)}");
@@ -858,11 +860,10 @@ namespace MelvaRo
                             NFeDataSet.SetCampo("vICMS_N17=" + item.ValorIcmsDevido.ToString("0.00").Replace(",", "."));
                             break;
                         case "60":
-                            // Here the difference is divided by the ICMS base, not the total:
-                            // total 100 with base 80 gives 20/80×100 = 25, written "25.00". A zero
-                            // base gives 0.
+                            // The difference is divided by the total: total 100 with base 80 gives
+                            // 20/100×100 = 20, written "20.00". A zero total gives 0.
                             decimal diferimentoDoIcmsST = item.ValorTotal - item.ValorBcIcms;
-                            decimal percentualDeDiferimentoIcmsST = item.ValorBcIcms == 0 ? 0M : decimal.Round((diferimentoDoIcmsST / item.ValorBcIcms) * 100);
+                            decimal percentualDeDiferimentoIcmsST = item.ValorTotal == 0 ? 0M : decimal.Round((diferimentoDoIcmsST / item.ValorTotal) * 100);
                             NFeDataSet.SetCampo("vBCSTRet_N26=" + item.ValorBcIcmsSt.ToString("0.00").Replace(",", "."));
                             NFeDataSet.SetCampo("pST_N26a=" + item.AliquotaIcmsSt.ToString("0.00").Replace(",", "."));
                             NFeDataSet.SetCampo("vICMSSTRet_N27=" + item.ValorIcmsSt.ToString("0.00").Replace(",", "."));
@@ -873,9 +874,9 @@ namespace MelvaRo
                             break;
                         case "70":
                             decimal diferimentoDoIcms = item.ValorTotal - item.ValorBcIcms;
-                            // Same derivation as CST 60, dividing by the ICMS base: total 150 with
-                            // base 100 gives 50/100×100 = 50.
-                            decimal percentualDeDiferimentoDoIcms = item.ValorBcIcms == 0 ? 0M : decimal.Round((diferimentoDoIcms / item.ValorBcIcms) * 100);
+                            // Same derivation as CST 60, dividing by the total: total 150 with
+                            // base 100 gives 50/150×100 = 33.
+                            decimal percentualDeDiferimentoDoIcms = item.ValorTotal == 0 ? 0M : decimal.Round((diferimentoDoIcms / item.ValorTotal) * 100);
                             if (item.ModalidadeBcIcms != null)
                             {
                                 NFeDataSet.SetCampo("modBC_N13=" + item.ModalidadeBcIcms);
@@ -966,13 +967,13 @@ namespace MelvaRo
                         NFeDataSet.SetCampo("vPIS_Q09=" + item.ValorPis.ToString("0.00").Replace(",", "."));
                         break;
                     case "03":
-                        // The per-unit rate is PIS divided by quantity, rounded to four decimals
-                        // but formatted with two: PIS 1.50 on 4 units gives 0.375, written "0.38".
+                        // The per-unit rate is PIS divided by quantity, rounded and formatted to
+                        // four decimals: PIS 1.50 on 4 units gives 0.375, written "0.375".
                         // A zero quantity gives 0.
                         decimal aliquota = item.Quantidade == 0 ? 0M : decimal.Round(item.ValorPis / item.Quantidade, 4);
                         NFeDataSet.SetCampo("CST_Q06=" + item.CstPis);
                         NFeDataSet.SetCampo("qBCProd_Q10=" + item.Quantidade.ToString("0.####").Replace(",", "."));
-                        NFeDataSet.SetCampo("vAliqProd_Q11=" + aliquota.ToString("0.00").Replace(",", "."));
+                        NFeDataSet.SetCampo("vAliqProd_Q11=" + aliquota.ToString("0.####").Replace(",", "."));
                         NFeDataSet.SetCampo("vPIS_Q09=" + item.ValorPis.ToString("0.00").Replace(",", "."));
                         break;
                     case "04":
@@ -1011,7 +1012,7 @@ namespace MelvaRo
                         NFeDataSet.SetCampo("vCOFINS_S11=" + item.ValorCofins.ToString("0.00").Replace(",", "."));
                         break;
                     case "03":
-                        // As for PIS, but the rate keeps up to four decimals: COFINS 1.50 on 4
+                        // As for PIS, the rate keeps up to four decimals: COFINS 1.50 on 4
                         // units gives "0.375", not "0.38".
                         decimal aliquota = item.Quantidade == 0 ? 0M : decimal.Round(item.ValorCofins / item.Quantidade, 4);
                         NFeDataSet.SetCampo("CST_S06=" + item.CstCofins);
@@ -1269,7 +1270,7 @@ namespace MelvaRo
 
         /// <summary>
         /// Exports a PDF of the given invoice XML to a new temp file named after the current date
-        /// and time and returns its path. This overload sets the emitter logo to a fixed path.
+        /// and time and returns its path. This overload exports it without the emitter logo.
         /// </summary>
         public string GeraDanfeEmPdf(string arquivoXml)
         {
@@ -1277,7 +1278,7 @@ namespace MelvaRo
             // FileNameFacilities, so a second export may overwrite the first.
             string caminhoPdf = Path.GetTempPath() + @"\" + FileNameFacilities.FileNameFromCurrentDateTime() + ".pdf";
 
-            NFe.LogotipoEmitente = @"D:\Temp\Logo.png";
+            NFe.LogotipoEmitente = null;
             NFe.ExportarDanfe("123", arquivoXml, null, 1, caminhoPdf);
 
             return caminhoPdf;

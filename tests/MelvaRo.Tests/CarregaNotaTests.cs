@@ -81,6 +81,25 @@ namespace MelvaRo.Tests
         }
 
         [Fact]
+        public void CarregaNota_ReduzABaseSobreOTotalEGuardaAAliquotaDoPisPorUnidade()
+        {
+            var nota = Dados.Nota();
+            nota.Itens[0].CstIcms = "70";
+            nota.Itens[0].ValorBcIcms = 80;
+            nota.Itens[0].ModalidadeBcIcmsSt = Constants.VO.ModalidadeBcIcmsStVO.MargemValorAgregado.Codigo;
+            nota.Itens[0].CstPis = "03";
+            nota.Itens[0].ValorPis = 0.25M;
+            nota.Itens[1].CstIcms = "60";
+            nota.Itens[1].ValorBcIcms = 160;
+
+            var itens = Dados.NotaDoLote(Dados.NotaCarregada(nota: nota)).Element(Dados.Nfe + "infNFe").Elements(Dados.Nfe + "det").ToList();
+
+            Assert.Equal("20.00", Valor(itens[0], "imposto/ICMS/ICMS70/pRedBC"));
+            Assert.Equal("20.00", Valor(itens[1], "imposto/ICMS/ICMS60/pRedBCEfet"));
+            Assert.Equal("0.125", Valor(itens[0], "imposto/PIS/PISQtde/vAliqProd"));
+        }
+
+        [Fact]
         public void CarregaNota_SimplesNacionalUsaOGrupoDoCsosn()
         {
             var nota = Dados.Nota();

@@ -60,10 +60,10 @@ namespace MelvaRo.Conector
             }
 
             // When nfeServidoresProd.ini is older than the fixed date in the code, every file is
-            // unpacked again and overwritten. The zip is never disposed.
+            // unpacked again and overwritten.
             if (File.GetLastWriteTime(Context.CaminhoArquivosNFe + "\\nfeServidoresProd.ini") < new DateTime(2021, 09, 12))
             {
-                var zip = ZipFile.OpenRead(caminhoZip);
+                using var zip = ZipFile.OpenRead(caminhoZip);
 
                 foreach (var entry in zip.Entries)
                 {
@@ -86,7 +86,7 @@ namespace MelvaRo.Conector
             // folder time is then set to now, so the next run skips it until the zip is replaced.
             if (!Directory.Exists(diretorioEsquemas) || Directory.GetLastWriteTime(diretorioEsquemas) < Directory.GetLastWriteTime(caminhoZip))
             {
-                var zip = ZipFile.OpenRead(caminhoZip);
+                using var zip = ZipFile.OpenRead(caminhoZip);
 
                 foreach (var entry in zip.Entries)
                 {
@@ -111,7 +111,7 @@ namespace MelvaRo.Conector
             var diretorioTemplates = Context.CaminhoArquivosNFe + "\\Templates";
             if (!Directory.Exists(diretorioTemplates) || Directory.GetLastWriteTime(diretorioTemplates) < Directory.GetLastWriteTime(caminhoZip))
             {
-                var zip = ZipFile.OpenRead(caminhoZip);
+                using var zip = ZipFile.OpenRead(caminhoZip);
 
                 foreach (var entry in zip.Entries)
                 {
@@ -308,7 +308,8 @@ namespace MelvaRo.Conector
             // With no logo, null is returned and the DANFE is printed without one.
             if (logotipo == null) return null;
 
-            var image = System.Drawing.Image.FromStream(new MemoryStream(logotipo));
+            using var stream = new MemoryStream(logotipo);
+            using var image = System.Drawing.Image.FromStream(stream);
             var pathToSave = Path.GetTempPath();
             // The extension of the random name is removed and ".png" is added, so each call writes
             // a new temporary file.
@@ -470,8 +471,8 @@ namespace MelvaRo.Conector
         public string GeraDanfeEmPdf(string arquivoXml)
         {
             var caminhoPdf = Path.GetTempPath() + "\\" + FileNameFacilities.FileNameFromCurrentDateTime() + ".pdf";
-            // This overload always uses a fixed logo path.
-            NFe.LogotipoEmitente = "D:\\Temp\\Logo.png";
+            // This overload prints the DANFE without a logo.
+            NFe.LogotipoEmitente = null;
             NFe.ExportarDanfe("123", arquivoXml, null, 1, caminhoPdf);
 
             return caminhoPdf;
@@ -1456,11 +1457,11 @@ namespace MelvaRo.Conector
                 case "60":
 
                     // The effective base-reduction percentage is the part of the total that falls
-                    // outside the ICMS base, divided by the base. For example, total 1000 and base
-                    // 800 give 200 / 800 x 100 = 25.00. A zero base gives 0 instead of dividing by
+                    // outside the ICMS base, divided by the total. For example, total 1000 and base
+                    // 800 give 200 / 1000 x 100 = 20.00. A zero total gives 0 instead of dividing by
                     // zero.
                     var bcTotal = item.ValorTotal - item.ValorBcIcms;
-                    var pRedBCEfet = item.ValorBcIcms == 0 ? 0 : decimal.Round((bcTotal / item.ValorBcIcms) * 100, 2);
+                    var pRedBCEfet = item.ValorTotal == 0 ? 0 : decimal.Round((bcTotal / item.ValorTotal) * 100, 2);
 
                     NFeDataSet.SetCampo("vBCSTRet_N26=" + item.ValorBcIcmsSt.ToString("0.00").Replace(",", "."));
                     NFeDataSet.SetCampo("pST_N26a=" + item.AliquotaIcmsSt.ToString("0.00").Replace(",", "."));
@@ -1492,7 +1493,7 @@ namespace MelvaRo.Conector
                     bcTotal = item.ValorTotal - item.ValorBcIcms;
                     // Unlike CST 60, this rounds to a whole number, so 25.4 becomes 25 and is
                     // printed as 25.00.
-                    pRedBCEfet = item.ValorBcIcms == 0 ? 0 : decimal.Round((bcTotal / item.ValorBcIcms) * 100);
+                    pRedBCEfet = item.ValorTotal == 0 ? 0 : decimal.Round((bcTotal / item.ValorTotal) * 100);
 
                     if (item.ModalidadeBcIcms != null)
                     {
@@ -1677,12 +1678,12 @@ namespace MelvaRo.Conector
                 case "03":
 
                     // For CST 03 the per-unit rate is worked back from the PIS value over the
-                    // quantity. For example, 12.50 / 100 gives 0.1250, which is then printed with
-                    // 2 decimals as 0.13. Zero quantity gives 0.
+                    // quantity. For example, 12.50 / 100 gives 0.1250, which is printed with up to
+                    // four decimals as 0.125. Zero quantity gives 0.
                     var aliquotaPorUnidade = item.Quantidade == 0 ? 0 : decimal.Round(item.ValorPis / item.Quantidade, 4);
                     NFeDataSet.SetCampo("CST_Q06=" + item.CstPis);
                     NFeDataSet.SetCampo("qBCProd_Q10=" + item.Quantidade.ToString("0.####").Replace(",", "."));
-                    NFeDataSet.SetCampo("vAliqProd_Q11=" + aliquotaPorUnidade.ToString("0.00").Replace(",", "."));
+                    NFeDataSet.SetCampo("vAliqProd_Q11=" + aliquotaPorUnidade.ToString("0.####").Replace(",", "."));
                     NFeDataSet.SetCampo("vPIS_Q09=" + item.ValorPis.ToString("0.00").Replace(",", "."));
                     break;
                 case "04":
@@ -1732,7 +1733,7 @@ namespace MelvaRo.Conector
                     break;
                 case "03":
 
-                    // Same per-unit derivation as PIS, but printed with up to four decimals: 12.50
+                    // Same per-unit derivation as PIS, printed with up to four decimals too: 12.50
                     // / 100 shows as 0.125.
                     var aliquotaPorUnidade = item.Quantidade == 0 ? 0 : decimal.Round(item.ValorCofins / item.Quantidade, 4);
                     NFeDataSet.SetCampo("CST_S06=" + item.CstCofins);
