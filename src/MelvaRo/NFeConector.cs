@@ -1193,15 +1193,15 @@ namespace MelvaRo
         {
             if (cliente.IsEstrangeiro)
             {
-                return "3";
+                return DestinoDaOperacao.Exterior;
             }
             // This is read only for a domestic recipient, so a foreign client's Municipio is never
             // touched here.
             if (cliente.Municipio.CodigoIBGE.Left(2) == inscricaoEstadualDoEmitente.Endereco.CodigoIbgeMunicipio.Left(2))
             {
-                return "1";
+                return DestinoDaOperacao.Interna;
             }
-            return "2";
+            return DestinoDaOperacao.Interestadual;
         }
 
         /// <summary>

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Xml;
 using DataTransfer.DTO;
 using Facilities.classes;
@@ -176,7 +175,7 @@ namespace MelvaRo.Conector
             verificaArquivos();
 
             NFe.ConfigurarSoftwareHouse("00000000000000", "SOFTWARE_HOUSE_KEY_PLACEHOLDER");
-            NFe.Ambiente = (NFeX.Ambiente)(inscricaoEstadual.AmbienteNFe == "Produção" ? 1 : 2);
+            NFe.Ambiente = inscricaoEstadual.AmbienteNFe == "Produção" ? NFeX.Ambiente.akProducao : NFeX.Ambiente.akHomologacao;
             NFe.ModoOperacao = selecionaModoOperacao(inscricaoEstadual.ModoNFe, inscricaoEstadual.Endereco.Municipio.UnidadeDaFederacao.Sigla);
             NFe.ArquivoServidoresHom = Context.CaminhoArquivosNFe + "\\nfeServidoresHom.ini";
             NFe.ArquivoServidoresProd = Context.CaminhoArquivosNFe + "\\nfeServidoresProd.ini";
@@ -203,8 +202,8 @@ namespace MelvaRo.Conector
             verificaArquivos();
 
             NFe.ConfigurarSoftwareHouse("00000000000000", "SOFTWARE_HOUSE_KEY_PLACEHOLDER");
-            // Any environment that is not production is treated as homologation, value 2.
-            NFe.Ambiente = (NFeX.Ambiente)(inscricaoEstadual.IsAmbienteNFeProducao ? 1 : 2);
+            // Any environment that is not production is treated as homologation.
+            NFe.Ambiente = inscricaoEstadual.IsAmbienteNFeProducao ? NFeX.Ambiente.akProducao : NFeX.Ambiente.akHomologacao;
             NFe.ModoOperacao = selecionaModoOperacao(inscricaoEstadual.ModoNFe, inscricaoEstadual.Endereco.Municipio.UnidadeDaFederacao.Sigla);
             NFe.AnexarDanfePDF = true;
             NFe.ArquivoServidoresHom = Context.CaminhoArquivosNFe + "\\nfeServidoresHom.ini";
@@ -297,7 +296,7 @@ namespace MelvaRo.Conector
 
         public string[] ListaCertificados()
         {
-            var listaCertificados = ((NFeX.IspdNFeX)NFe).ListarCertificados("|");
+            var listaCertificados = NFe.ListarCertificados("|");
 
             // The component returns certificate names separated by "|".
             return listaCertificados.Split(new[] { '|' });
@@ -598,7 +597,7 @@ namespace MelvaRo.Conector
         public ProtocoloNFe EnviaCartaDeCorrecao(string chaveDeAcesso, string textoCorrecao, string codigoIBGEDoEstado, int sequencia)
         {
             var dataHora = DateTime.Now.ToString("yyyy-MM-dd'T'HH:mm:ss");
-            var retorno = ((NFeX.IspdNFeX)NFe).EnviarCCe(chaveDeAcesso, textoCorrecao, dataHora, codigoIBGEDoEstado, "123", sequencia, UtcOffset);
+            var retorno = NFe.EnviarCCe(chaveDeAcesso, textoCorrecao, dataHora, codigoIBGEDoEstado, "123", sequencia, UtcOffset);
 
             var xml = new XmlDocument();
             xml.LoadXml(retorno);
@@ -692,8 +691,7 @@ namespace MelvaRo.Conector
                 {
                     ResumoNFeDTO resumo;
 
-                    // The checks run in order and use substring matching, so "procEventoNFe" never
-                    // reaches its own branch, because it contains "procNFe". Unknown schemas are
+                    // The checks run in order and use substring matching. Unknown schemas are
                     // skipped.
                     if (documento.Schema.Contains("resNFe"))
                     {
@@ -724,7 +722,7 @@ namespace MelvaRo.Conector
                 }
 
                 ultimoNsu = retorno.UltNsu;
-                resumos.MaxNSU = (long)retorno.MaxNsu;
+                resumos.MaxNSU = retorno.MaxNsu;
             }
 
             return resumos;
@@ -747,7 +745,7 @@ namespace MelvaRo.Conector
                         continue;
                     }
 
-                    resumos.MaxNSU = (long)retorno.MaxNsu;
+                    resumos.MaxNSU = retorno.MaxNsu;
 
                     foreach (var documento in retorno.Lote.DocsZip)
                     {
@@ -862,13 +860,13 @@ namespace MelvaRo.Conector
         {
             if (cliente.IsEstrangeiro)
             {
-                return "3";
+                return DestinoDaOperacao.Exterior;
             }
 
             // Internal versus interstate is decided by the first two digits of the IBGE
             // municipality codes, which identify the state. A foreign client always gets 3.
             bool operacaoInterna = cliente.Municipio.CodigoIBGE.Left(2) == inscricaoEstadualDoEmitente.Endereco.Municipio.CodigoIbge.Left(2);
-            return operacaoInterna ? "1" : "2";
+            return operacaoInterna ? DestinoDaOperacao.Interna : DestinoDaOperacao.Interestadual;
         }
 
         private void CarregaAutorizadosDados(string cnpjCpfDoContabilista)
@@ -2080,9 +2078,7 @@ namespace MelvaRo.Conector
             // Totais de IBS/CBS
             //
             if (Facilities.Caches.Cache.ParametroDeSistemaCache.ValorDeParametroAsBool("IBS_CBS_HABILITADO_NFE") == true) {
-                var possuiIbscbs = nota.IsPossuiIbsCbs;
-
-                if (possuiIbscbs) {
+                if (nota.IsPossuiIbsCbs) {
                     // If any item has IbsCbs null, the lambda throws, so every item must carry
                     // IBS/CBS data when IsPossuiIbsCbs is true.
                     if (nota.Itens.Any(i => i.IbsCbsIs.IbsCbs.SituacaoTributaria.IsIbsCbs)) {
@@ -2228,12 +2224,12 @@ namespace MelvaRo.Conector
                 return;
             }
 
-            // The variable is named vST but holds the exempted ICMS, which is taken off the
-            // instalment sum so the invoice total matches the note.
-            var vST = nota.Itens.Sum(i => i.ValorIcmsDesonerado);
+            // The exempted ICMS is taken off the instalment sum so the invoice total matches the
+            // note.
+            var vIcmsDeson = nota.Itens.Sum(i => i.ValorIcmsDesonerado);
             // Each instalment counts its withheld amounts as well. For example, instalments of
             // 500+20 and 480+0 with 30 exempted give 970.
-            var valorTotal = nota.Duplicatas.Sum(di => di.Valor + di.ValorDasRetencoes) - vST;
+            var valorTotal = nota.Duplicatas.Sum(di => di.Valor + di.ValorDasRetencoes) - vIcmsDeson;
 
             NFeDataSet.SetCampo("nFat_Y03=" + nota.NumeroNotaFiscal);
             NFeDataSet.SetCampo("vOrig_Y04=" + valorTotal.ToString("0.00").Replace(",", "."));
@@ -2259,11 +2255,11 @@ namespace MelvaRo.Conector
             var meioPagamento = pagamentoComCartao ? 14 : 90;
             // The card amount is the note's net value minus exempted ICMS, the same adjustment
             // made to the invoice total.
-            var vNF = pagamentoComCartao ? nota.ValorLiquido - nota.Itens.Sum(i => i.ValorIcmsDesonerado) : 0M;
+            var valorDoPagamento = pagamentoComCartao ? nota.ValorLiquido - nota.Itens.Sum(i => i.ValorIcmsDesonerado) : 0M;
 
             NFeDataSet.IncluirParte("YA");
             NFeDataSet.SetCampo($"tPag_YA02={meioPagamento}");
-            NFeDataSet.SetCampo("vPag_YA03=" + vNF.ToString("0.00").Replace(",", "."));
+            NFeDataSet.SetCampo("vPag_YA03=" + valorDoPagamento.ToString("0.00").Replace(",", "."));
             NFeDataSet.SalvarParte("YA");
         }
 

@@ -1,7 +1,6 @@
 using System.IO;
 using System.Xml;
 using System.Xml.Serialization;
-using DalroRa.Types.NFe.RetEnviNFe;
 using nfe400;
 
 namespace MelvaRo.Services
