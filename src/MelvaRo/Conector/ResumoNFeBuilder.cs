@@ -46,14 +46,11 @@ namespace MelvaRo.Conector
             return resumo;
         }
         /// <summary>
-        /// Parses the full invoice twice, once through the typed deserializer for the fields and
-        /// once into an XmlDocument that is never read, so malformed XML fails at the first step.
+        /// Reads the full invoice through the typed deserializer, so malformed XML fails there.
         /// </summary>
         public ResumoNFeDTO CriaResumoUsandoSchemaProcNFe(string xmlString, string cnpjCpfDestinatario, string nsu)
         {
             TNfeProc nfeProc = ProcNFeDeserializer.Deserialize(xmlString);
-            var xml = new XmlDocument();
-            xml.LoadXml(xmlString);
             ResumoNFeDTO resumo = new ResumoNFeDTO
             {
                 ArquivoXml = xmlString,
@@ -87,31 +84,32 @@ namespace MelvaRo.Conector
         /// </summary>
         public ResumoNFeDTO CriaResumoUsandoSchemaProcEventoNFe(string xmlString, string cnpjCpfDestinatario, string nsu)
         {
-            TProcEvento procEventoCancelamentoNFe = ProcEventoNFeDeserializer.Deserialize(xmlString);
+            TProcEvento procEvento = ProcEventoNFeDeserializer.Deserialize(xmlString);
             ResumoNFeDTO resumo = new ResumoNFeDTO
             {
                 ArquivoXml = xmlString,
-                ChaveDeAcesso = procEventoCancelamentoNFe.retEvento.infEvento.chNFe,
+                ChaveDeAcesso = procEvento.retEvento.infEvento.chNFe,
                 CnpjCpfDestinatario = cnpjCpfDestinatario,
-                DataDoRecebimento = procEventoCancelamentoNFe.retEvento.infEvento.dhRegEvento.ToDateTime("yyyy-MM-ddTHH:mm:ss").Value,
+                DataDoRecebimento = procEvento.retEvento.infEvento.dhRegEvento.ToDateTime("yyyy-MM-ddTHH:mm:ss").Value,
                 Nsu = nsu,
-                NumeroDoProtocolo = procEventoCancelamentoNFe.retEvento.infEvento.nProt,
-                SituacaoNFe = procEventoCancelamentoNFe.retEvento.infEvento.tpEvento == Constants.VO.TipoDeEventoNFeVO.Cancelamento.Codigo ? Constants.VO.SituacaoNFeVO.Cancelada.Codigo : 0,
-                TipoDeEvento = procEventoCancelamentoNFe.retEvento.infEvento.tpEvento,
+                NumeroDoProtocolo = procEvento.retEvento.infEvento.nProt,
+                SituacaoNFe = procEvento.retEvento.infEvento.tpEvento == Constants.VO.TipoDeEventoNFeVO.Cancelamento.Codigo ? Constants.VO.SituacaoNFeVO.Cancelada.Codigo : 0,
+                TipoDeEvento = procEvento.retEvento.infEvento.tpEvento,
                 TipoDeSchema = "procEventoNFe"
-            }; if (procEventoCancelamentoNFe.retEvento.infEvento.tpEvento == Constants.VO.TipoDeEventoNFeVO.ConfirmacaoDaOperacao.Codigo)
+            };
+            if (procEvento.retEvento.infEvento.tpEvento == Constants.VO.TipoDeEventoNFeVO.ConfirmacaoDaOperacao.Codigo)
             {
                 resumo.CodigoManifestacao = Constants.VO.TipoDeManifestacaoDoDestinatarioVO.Confirmacao.Codigo;
             }
-            else if (procEventoCancelamentoNFe.retEvento.infEvento.tpEvento == Constants.VO.TipoDeEventoNFeVO.CienciaDaOperacao.Codigo)
+            else if (procEvento.retEvento.infEvento.tpEvento == Constants.VO.TipoDeEventoNFeVO.CienciaDaOperacao.Codigo)
             {
                 resumo.CodigoManifestacao = Constants.VO.TipoDeManifestacaoDoDestinatarioVO.Ciencia.Codigo;
             }
-            else if (procEventoCancelamentoNFe.retEvento.infEvento.tpEvento == Constants.VO.TipoDeEventoNFeVO.OperacaoNaoRealizada.Codigo)
+            else if (procEvento.retEvento.infEvento.tpEvento == Constants.VO.TipoDeEventoNFeVO.OperacaoNaoRealizada.Codigo)
             {
                 resumo.CodigoManifestacao = Constants.VO.TipoDeManifestacaoDoDestinatarioVO.OperacaoNaoRealizada.Codigo;
             }
-            else if (procEventoCancelamentoNFe.retEvento.infEvento.tpEvento == Constants.VO.TipoDeEventoNFeVO.DesconhecimentoDaOperacao.Codigo)
+            else if (procEvento.retEvento.infEvento.tpEvento == Constants.VO.TipoDeEventoNFeVO.DesconhecimentoDaOperacao.Codigo)
             {
                 resumo.CodigoManifestacao = Constants.VO.TipoDeManifestacaoDoDestinatarioVO.Desconhecimento.Codigo;
             }
@@ -147,7 +145,8 @@ namespace MelvaRo.Conector
                 RazaoSocial = resEvento.tpEvento + " - " + resEvento.xEvento,
                 SituacaoNFe = resEvento.tpEvento == Constants.VO.TipoDeEventoNFeVO.Cancelamento.Codigo ? Constants.VO.SituacaoNFeVO.Cancelada.Codigo : 0,
                 TipoDeSchema = "resEvento"
-            }; if (resEvento.tpEvento == Constants.VO.TipoDeEventoNFeVO.ConfirmacaoDaOperacao.Codigo)
+            };
+            if (resEvento.tpEvento == Constants.VO.TipoDeEventoNFeVO.ConfirmacaoDaOperacao.Codigo)
             {
                 resumo.CodigoManifestacao = Constants.VO.TipoDeManifestacaoDoDestinatarioVO.Confirmacao.Codigo;
             }
